@@ -11,6 +11,7 @@ public class AssemblyManageTests
     // Run with mono, the test exe is the executable whose folder AssemblyManage reads.
     static readonly string ExeFolder = AppDomain.CurrentDomain.BaseDirectory;
 
+    // Own entry point: the generated one queues an exit watchdog that can make Mono abort at shutdown.
     static int Main(string[] args)
     {
         return new ConsoleRunner(args).EntryPoint().GetAwaiter().GetResult();
