@@ -69,7 +69,7 @@ public class AssemblyManageTests
     }
 
     [Fact]
-    public void ServedOverRemoting_ProxyCallMatchesDirectCall()
+    public void ServedOverRemoting_ProxyReturnsFileBytes()
     {
         byte[] served = Put(Path.Combine(ExeFolder, "Assembly"), "served.bin");
         AssemblyManage remote = Program.Serve();
