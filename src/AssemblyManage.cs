@@ -85,13 +85,20 @@ namespace Obvotra.Services.AssemblyServices
                 return null;
             }
 
-            FileVersionInfo info = FileVersionInfo.GetVersionInfo(file);
-            if (info == null)
-                return null;
+            try
+            {
+                FileVersionInfo info = FileVersionInfo.GetVersionInfo(file);
+                if (info == null)
+                    return null;
 
-            Version v = new Version(info.FileVersion);
-            m_Mutex1.ReleaseMutex();
-            return v;
+                Version v = new Version(info.FileVersion);
+                return v;
+            }
+            finally
+            {
+                // A file with no version resource throws here; the mutex is released all the same.
+                m_Mutex1.ReleaseMutex();
+            }
 
         }
 

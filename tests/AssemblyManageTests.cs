@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.Remoting;
+using System.Threading.Tasks;
 using Obvotra.Services.AssemblyServices;
 using Obvotra.Services.AssemblyServices.Example;
 using Xunit;
@@ -37,6 +38,10 @@ public class AssemblyManageTests
         Assert.Null(manage.GetAssemblyVersion("Missing.dll"));
         // The test exe itself exists beside Assembly/, so only the folder check can refuse it.
         Assert.Null(manage.GetAssemblyVersion("..\\" + Path.GetFileName(typeof(AssemblyManageTests).Assembly.Location)));
+        // A file with no version resource throws, but must release the lookup mutex for other threads.
+        File.WriteAllText(Path.Combine(assembly, "plain.txt"), "plain");
+        Assert.ThrowsAny<Exception>(() => manage.GetAssemblyVersion("plain.txt"));
+        Assert.True(Task.Run(() => manage.GetAssemblyVersion("Versioned.dll")).Wait(10000));
     }
 
     [Fact]
