@@ -39,8 +39,8 @@ public class AssemblyManageTests
         // The test exe itself exists beside Assembly/, so only the folder check can refuse it.
         Assert.Null(manage.GetAssemblyVersion("..\\" + Path.GetFileName(typeof(AssemblyManageTests).Assembly.Location)));
         // A file with no version resource throws, but must release the lookup mutex for other threads.
-        File.WriteAllText(Path.Combine(assembly, "plain.txt"), "plain");
-        Assert.ThrowsAny<Exception>(() => manage.GetAssemblyVersion("plain.txt"));
+        Put(assembly, "plain.bin");
+        Assert.ThrowsAny<Exception>(() => manage.GetAssemblyVersion("plain.bin"));
         Assert.True(Task.Run(() => manage.GetAssemblyVersion("Versioned.dll")).Wait(10000));
     }
 
