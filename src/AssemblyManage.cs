@@ -20,7 +20,7 @@ namespace Obvotra.Services.AssemblyServices
         /// Version lookups use their own mutex; both DownloadFile overloads share m_Mutex, so only
         /// one download runs at a time across all instances.
         /// </summary>
-        static Mutex m_Mutex1 = new Mutex();
+        static Mutex m_VersionMutex = new Mutex();
         static Mutex m_Mutex = new Mutex();
 
         public AssemblyManage()
@@ -73,7 +73,7 @@ namespace Obvotra.Services.AssemblyServices
         /// <returns>版本号</returns>
         public Version GetAssemblyVersion(string file)
         {
-            m_Mutex1.WaitOne();
+            m_VersionMutex.WaitOne();
             System.Text.StringBuilder sbBuilder = new System.Text.StringBuilder();
             sbBuilder.Append(m_AppPath);
             sbBuilder.Append(file);
@@ -81,7 +81,7 @@ namespace Obvotra.Services.AssemblyServices
             // A path outside the folder or a missing file gives null, not an exception.
             if (!IsInsideFolder(file, m_AppPath) || !File.Exists(file))
             {
-                m_Mutex1.ReleaseMutex();
+                m_VersionMutex.ReleaseMutex();
                 return null;
             }
 
@@ -97,7 +97,7 @@ namespace Obvotra.Services.AssemblyServices
             finally
             {
                 // A file with no version resource throws here; the mutex is released all the same.
-                m_Mutex1.ReleaseMutex();
+                m_VersionMutex.ReleaseMutex();
             }
 
         }
