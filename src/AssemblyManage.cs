@@ -14,7 +14,7 @@ namespace Obvotra.Services.AssemblyServices
     /// </summary>
     public class AssemblyManage : MarshalByRefObject
     {
-        static string m_AppPath = null;
+        static string m_AssemblyPath = null;
         static string m_RelativePath = "Assembly";
         /// <summary>
         /// Version lookups use their own mutex; both DownloadFile overloads share m_Mutex, so only
@@ -31,14 +31,14 @@ namespace Obvotra.Services.AssemblyServices
         private void InitAssemblyPath()
         {
             // The path is static, so it is built once per process and shared by every instance.
-            if (m_AppPath == null)
+            if (m_AssemblyPath == null)
             {
                 System.Text.StringBuilder sbBuilder = new System.Text.StringBuilder();
                 sbBuilder.Append(Path.GetDirectoryName(Application.ExecutablePath));
                 sbBuilder.Append("\\");
                 sbBuilder.Append(m_RelativePath);
                 sbBuilder.Append("\\");
-                m_AppPath = sbBuilder.ToString();
+                m_AssemblyPath = sbBuilder.ToString();
             }
         }
 
@@ -75,11 +75,11 @@ namespace Obvotra.Services.AssemblyServices
         {
             m_VersionMutex.WaitOne();
             System.Text.StringBuilder sbBuilder = new System.Text.StringBuilder();
-            sbBuilder.Append(m_AppPath);
+            sbBuilder.Append(m_AssemblyPath);
             sbBuilder.Append(file);
             file = sbBuilder.ToString();
             // A path outside the folder or a missing file gives null, not an exception.
-            if (!IsInsideFolder(file, m_AppPath) || !File.Exists(file))
+            if (!IsInsideFolder(file, m_AssemblyPath) || !File.Exists(file))
             {
                 m_VersionMutex.ReleaseMutex();
                 return null;
@@ -111,10 +111,10 @@ namespace Obvotra.Services.AssemblyServices
         {
             m_Mutex.WaitOne();
             System.Text.StringBuilder sbBuilder = new System.Text.StringBuilder();
-            sbBuilder.Append(m_AppPath);
+            sbBuilder.Append(m_AssemblyPath);
             sbBuilder.Append(file);
             file = sbBuilder.ToString();
-            if (!IsInsideFolder(file, m_AppPath) || File.Exists(file) == false)
+            if (!IsInsideFolder(file, m_AssemblyPath) || File.Exists(file) == false)
             {
                 m_Mutex.ReleaseMutex();
                 return null;
