@@ -91,8 +91,7 @@ namespace Obvotra.Services.AssemblyServices
                 if (info == null)
                     return null;
 
-                Version v = new Version(info.FileVersion);
-                return v;
+                return new Version(info.FileVersion);
             }
             finally
             {
